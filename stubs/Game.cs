@@ -102,11 +102,13 @@ public class Player : Humanoid
 
     private void FixedUpdate()
     {
-        SetControls(ZInput.s_move, ZInput.GetButtonDown("Attack"), ZInput.GetButtonDown("Attack"),
-            ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButtonDown("SecondaryAttack"),
-            ZInput.GetButtonDown("Block"), ZInput.GetButtonDown("Block"), ZInput.GetButtonDown("Jump"),
-            ZInput.GetButtonDown("Crouch"), ZInput.GetButtonDown("Run"), ZInput.GetButtonDown("AutoRun"),
-            ZInput.GetButtonDown("Dodge"));
+        // A button pressed this frame is also held this frame.
+        bool attack = ZInput.GetButtonDown("Attack");
+        bool secondaryAttack = ZInput.GetButtonDown("SecondaryAttack");
+        bool block = ZInput.GetButtonDown("Block");
+        SetControls(ZInput.s_move, attack, attack, secondaryAttack, secondaryAttack, block, block,
+            ZInput.GetButtonDown("Jump"), ZInput.GetButtonDown("Crouch"), ZInput.GetButtonDown("Run"),
+            ZInput.GetButtonDown("AutoRun"), ZInput.GetButtonDown("Dodge"));
 
         bool moving = m_moveDir.sqrMagnitude > 0f;
         transform.position = transform.position + m_moveDir * ((m_crouchToggled ? CrouchSpeed : WalkSpeed) * Time.deltaTime);
