@@ -166,11 +166,11 @@ namespace Valheim_StealthOpportunity
 
             // With max 100, stop 0.08 and resume 1.0, circling stops at 8 and restarts at 99.99 or
             // above. The 0.01 slack lets a bar that stops just short of max still resume.
-            bool canResting = s_phase == Phase.Circling && stamina <= max * StealthConfig.StopAtStamina.Value;
-            bool resumeResting = s_phase == Phase.Resting && stamina >= max * StealthConfig.ResumeAtStamina.Value - 0.01f;
-            if (canResting)
+            bool startResting = s_phase == Phase.Circling && stamina <= max * StealthConfig.StopAtStamina.Value;
+            bool resumeCircling = s_phase == Phase.Resting && stamina >= max * StealthConfig.ResumeAtStamina.Value - 0.01f;
+            if (startResting)
                 s_phase = Phase.Resting;
-            else if (resumeResting)
+            else if (resumeCircling)
                 s_phase = Phase.Circling;
 
             // Crouch is set again only while stamina remains, since the game stands the character
