@@ -487,12 +487,12 @@ namespace Valheim_StealthOpportunity
             if (texts == null)
                 return;
 
-            string reasonNone;
-            string body = StealthReport.Build(out reasonNone);
+            string whyNot;
+            string body = StealthReport.Build(out whyNot);
             // Logged before the null check, so the reason is written even when the page is not
             // listed.
             if (StealthConfig.LogReport.Value)
-                StealthPlugin.Log.LogInfo(body != null ? body : "No Stealth Opportunity: " + reasonNone + ".");
+                StealthPlugin.Log.LogInfo(body != null ? body : "No Stealth Opportunity: " + whyNot + ".");
             if (body == null)
                 return;
 
