@@ -138,11 +138,11 @@ namespace Valheim_StealthOpportunity
 
     // ------------------------------------------------------------------ Stealth Opportunity
 
+    /// <summary>
+    /// One enemy found by a survey. Reachable stays false when paths were not checked.
+    /// </summary>
     internal sealed class Watcher
     {
-        /// <summary>
-        /// One enemy found by a survey. Reachable stays false when paths were not checked.
-        /// </summary>
         public Character Character;
         public float Distance;
         public bool Alerted;
